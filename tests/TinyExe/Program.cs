@@ -1,0 +1,1 @@
+System.Console.WriteLine("1.0.1");
