@@ -11,7 +11,7 @@ namespace AldeNix.Loader.Services;
 public sealed class AldeNixApiClient
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    private readonly HttpClient _http = new() { BaseAddress = new Uri(Environment.GetEnvironmentVariable("LOADER_API_URL") ?? "http://localhost:5080/"), Timeout = TimeSpan.FromSeconds(30) };
+    private readonly HttpClient _http = new() { BaseAddress = new Uri(Environment.GetEnvironmentVariable("LOADER_API_URL") ?? "http://localhost:5080/") };
 
     public static bool ValidPrefix(string prefix)
         => prefix.Length is >= 1 and <= 32 && prefix.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_');
