@@ -12,7 +12,14 @@ public class LoaderConsoleTests
     private string Credentials => Path.Combine(_data, "credentials.json");
     private string Ticket => Path.Combine(_data, "executables", "demo", "ticket.txt");
 
-    private void InstallProduct() => Helpers.Executable(Path.Combine(_data, "executables", "demo", "demo.exe"), File.ReadAllText(Path.Combine(Helpers.Root, "stubs", "product.sh")));
+    /// <summary>Puts the product stand-in in place, signs in, types the given commands, launches demo and waits until the product has its ticket.</summary>
+    private async Task<LoaderRun> LaunchDemo(string remember, params string[] before)
+    {
+        Helpers.Executable(Path.Combine(_data, "executables", "demo", "demo.exe"), File.ReadAllText(Path.Combine(Helpers.Root, "stubs", "product.sh")));
+        var run = new LoaderRun(_data, ["demo", "demo-password", remember, .. before, "launch demo"]);
+        await Helpers.Until(() => Read(Ticket).Length > 0, () => run.Output);
+        return run;
+    }
 
     /// <summary>Process ids of the product stand-ins started from this test's folder.</summary>
     private int[] RunningProducts() => Directory.GetDirectories("/proc")
@@ -43,9 +50,7 @@ public class LoaderConsoleTests
     public async Task Launch_hands_the_product_its_ticket_and_exit_leaves_it_running()
     {
         using var server = new StubServer();
-        InstallProduct();
-        var run = new LoaderRun(_data, "demo", "demo-password", "n", "launch nope", "launch demo");
-        await Helpers.Until(() => Read(Ticket).Length > 0, () => run.Output);
+        var run = await LaunchDemo("n", "launch nope");
         Assert.Matches("^[0-9A-F]{48}\n$", Read(Ticket));
         Assert.Contains(ApiMessages.For("invalid_product"), run.Output);
         run.Type("exit");
@@ -69,9 +74,7 @@ public class LoaderConsoleTests
     public async Task Sign_out_stops_products_and_forgets_the_sign_in()
     {
         using var server = new StubServer();
-        InstallProduct();
-        var run = new LoaderRun(_data, "demo", "demo-password", "y", "launch demo");
-        await Helpers.Until(() => Read(Ticket).Length > 0, () => run.Output);
+        var run = await LaunchDemo("y");
         run.Type("signout");
         await run.Shows("Signed out.\nUsername: ");
         Assert.False(File.Exists(Credentials));
@@ -83,9 +86,7 @@ public class LoaderConsoleTests
     public async Task A_prohibited_process_blocks_the_device_and_clears_the_loader_data()
     {
         using var server = new StubServer();
-        InstallProduct();
-        var run = new LoaderRun(_data, "demo", "demo-password", "y", "launch demo");
-        await Helpers.Until(() => Read(Ticket).Length > 0, () => run.Output);
+        var run = await LaunchDemo("y");
         var debugger = Path.Combine(Helpers.TempFolder(), "x64dbg");
         File.Copy("/bin/sleep", debugger);
         File.SetUnixFileMode(debugger, UnixFileMode.UserRead | UnixFileMode.UserExecute);
